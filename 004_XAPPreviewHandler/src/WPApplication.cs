@@ -123,7 +123,7 @@ namespace XAPPreviewHandler
                                 Capabilities |= ApplicationCapabilities.FileViewer;
                                 break;
                             case "ID_CAP_NETWORKING_ADMIN":
-                                Capabilities |= ApplicationCapabilities.InteropServices;
+                                Capabilities |= ApplicationCapabilities.NetworkingAdmin;
                                 break;
                         }
                     }
@@ -245,7 +245,7 @@ namespace XAPPreviewHandler
                                 Capabilities |= ApplicationCapabilities.FileViewer;
                                 break;
                             case "ID_CAP_NETWORKING_ADMIN":
-                                Capabilities |= ApplicationCapabilities.InteropServices;
+                                Capabilities |= ApplicationCapabilities.NetworkingAdmin;
                                 break;
                         }
                     }
