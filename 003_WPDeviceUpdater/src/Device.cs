@@ -226,11 +226,11 @@ namespace WPDeviceUpdater
                     if (!IsInSLDR)
                     {
                         deviceManager.ExecuteOperation(FirmwareDevice, REBOOT, (uint)RebootType.SecondaryLoader, null);
-                    }
 
-                    if (!WaitForReboot())
-                    {
-                        throw new InvalidOperationException("Timeout occured while waiting for the device to reboot.");
+                        if (!WaitForReboot())
+                        {
+                            throw new InvalidOperationException("Timeout occured while waiting for the device to reboot.");
+                        }
                     }
                     deviceManager.ExecuteOperation(FirmwareDevice, COLDBOOT, (uint)rebootType, null);
                 }

@@ -18,6 +18,14 @@ namespace WPDeviceUpdater
         Undefined = -1,
     }
 
+    public enum ReturnCode
+    {
+        NoError = 0,
+        ArgumentError = 1,
+        DeviceNotFound = 2,
+        OperationFailed = 3,
+    }
+
     [Flags]
     public enum UpdateType
     {

@@ -97,16 +97,18 @@ namespace WPDeviceUpdater
         {
             try
             {
-                DeviceManager dm = new DeviceManager();
-                Device[] devices = dm.GetConnectedDevices();
-                if (devices.Length == 0)
+                using (DeviceManager dm = new DeviceManager())
                 {
-                    return (int)ReturnCode.DeviceNotFound;
-                }
+                    Device[] devices = dm.GetConnectedDevices();
+                    if (devices.Length == 0)
+                    {
+                        return (int)ReturnCode.DeviceNotFound;
+                    }
 
-                // Only the first connected device is rebooted; any others are ignored.
-                devices[0].Reboot(rebootType);
-                return (int)ReturnCode.NoError;
+                    // Only the first connected device is rebooted; any others are ignored.
+                    devices[0].Reboot(rebootType);
+                    return (int)ReturnCode.NoError;
+                }
             }
             catch (Exception err)
             {

@@ -67,8 +67,8 @@ namespace WPDeviceUpdater
     /// </summary>
     public enum RebootType : uint
     {
-        MainOS  = 1,
-        SLDR    = 2,
+        MainOs  = 1,
+        SecondaryLoader = 2,
         ColdBoot= 3,
     }
 }

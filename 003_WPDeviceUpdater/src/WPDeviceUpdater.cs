@@ -12,10 +12,11 @@ using ZuneWmduLib; //we need to reference this lib
 
 namespace WPDeviceUpdater
 {
-    public partial class WPDeviceUpdater
+    public partial class WPDeviceUpdater : IWPDeviceUpdater
     {
         private DeviceManager deviceManager = null;
         private string errorMessage = null;
+        private IWPDeviceUpdaterCallback callback = null;
 
         public bool Initialize()
         {
