@@ -239,7 +239,9 @@ namespace Tests
                 Assert.True(device.IsInSLDR);
 
                 // Already in SLDR, the cold boot is sent at once, without waiting for another reboot.
-                Assert.True(System.Threading.Tasks.Task.Run(() => device.Reboot(RebootType.ColdBoot)).Wait(10000));
+                var coldBoot = new Thread(() => device.Reboot(RebootType.ColdBoot)) { IsBackground = true };
+                coldBoot.Start();
+                Assert.True(coldBoot.Join(10000));
                 Assert.True(device.WaitForReboot());
                 Assert.False(device.IsInSLDR);
                 Assert.Equal(4, changes.Count);

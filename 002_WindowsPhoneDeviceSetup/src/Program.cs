@@ -206,16 +206,16 @@ namespace WindowsPhoneDeviceSetup
         {
             try
             {
-                Registry.SetValue(string.Format(@"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion\Explorer\ControlPanel\NameSpace\{0}", ControlPanelCommandID), null, ApplicationName, RegistryValueKind.String);
-                Registry.SetValue(string.Format(@"HKEY_CLASSES_ROOT\CLSID\{0}", ControlPanelCommandID), null, ApplicationName, RegistryValueKind.String);
+                Registry.SetValue(string.Format(@"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows\CurrentVersion\Explorer\ControlPanel\NameSpace\{0}", ControlPanelCommandID), string.Empty, ApplicationName, RegistryValueKind.String);
+                Registry.SetValue(string.Format(@"HKEY_CLASSES_ROOT\CLSID\{0}", ControlPanelCommandID), string.Empty, ApplicationName, RegistryValueKind.String);
                 Registry.SetValue(string.Format(@"HKEY_CLASSES_ROOT\CLSID\{0}", ControlPanelCommandID), @"System.ApplicationName", @"WindowsPhone.DeviceManager", RegistryValueKind.String);
                 Registry.SetValue(string.Format(@"HKEY_CLASSES_ROOT\CLSID\{0}", ControlPanelCommandID), "System.ControlPanel.Category", @"2,3,11", RegistryValueKind.String);
                 Registry.SetValue(string.Format(@"HKEY_CLASSES_ROOT\CLSID\{0}", ControlPanelCommandID), "System.Software.TasksFileUrl", @"%SystemRoot%\WPDeviceManager\WPDeviceManagerRes.dll,-201", RegistryValueKind.ExpandString);
                 Registry.SetValue(string.Format(@"HKEY_CLASSES_ROOT\CLSID\{0}", ControlPanelCommandID), @"LocalizedString", string.Format("@{0},-102", ApplicationResPath), RegistryValueKind.ExpandString);
                 Registry.SetValue(string.Format(@"HKEY_CLASSES_ROOT\CLSID\{0}", ControlPanelCommandID), @"InfoTip", string.Format("@{0},-104", ApplicationResPath), RegistryValueKind.ExpandString);
                 // A negative icon index selects by resource ID instead of by position in the file.
-                Registry.SetValue(string.Format(@"HKEY_CLASSES_ROOT\CLSID\{0}\DefaultIcon", ControlPanelCommandID), null, @"%SystemRoot%\WPDeviceManager\WPDeviceManagerRes.dll,-1", RegistryValueKind.ExpandString);
-                Registry.SetValue(string.Format(@"HKEY_CLASSES_ROOT\CLSID\{0}\Shell\Open\Command", ControlPanelCommandID), null, ApplicationPath, RegistryValueKind.ExpandString);
+                Registry.SetValue(string.Format(@"HKEY_CLASSES_ROOT\CLSID\{0}\DefaultIcon", ControlPanelCommandID), string.Empty, @"%SystemRoot%\WPDeviceManager\WPDeviceManagerRes.dll,-1", RegistryValueKind.ExpandString);
+                Registry.SetValue(string.Format(@"HKEY_CLASSES_ROOT\CLSID\{0}\Shell\Open\Command", ControlPanelCommandID), string.Empty, ApplicationPath, RegistryValueKind.ExpandString);
 
                 Trace.TraceInformation(Properties.Resources.ControlPanelLinksCreated);
             }
@@ -314,15 +314,15 @@ namespace WindowsPhoneDeviceSetup
         {
             try
             {
-                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.XAP", null, "Windows Phone Application", RegistryValueKind.String);
+                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.XAP", string.Empty, "Windows Phone Application", RegistryValueKind.String);
                 Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.XAP", "FriendlyTypeName", string.Format("@{0},-111", ApplicationResPath), RegistryValueKind.ExpandString);
-                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.XAP\DefaultIcon", null, @"%SystemRoot%\WPDeviceManager\WPDeviceManagerRes.dll,-6", RegistryValueKind.ExpandString);
-                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.XAP\Shell\Install", null, string.Format("@{0},-112", ApplicationResPath), RegistryValueKind.ExpandString);
-                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.XAP\Shell\Install\Command", null, @"%SystemRoot%\WPDeviceManager\WPDeviceManager.exe /InstallApp ""%1""", RegistryValueKind.ExpandString);
+                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.XAP\DefaultIcon", string.Empty, @"%SystemRoot%\WPDeviceManager\WPDeviceManagerRes.dll,-6", RegistryValueKind.ExpandString);
+                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.XAP\Shell\Install", string.Empty, string.Format("@{0},-112", ApplicationResPath), RegistryValueKind.ExpandString);
+                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.XAP\Shell\Install\Command", string.Empty, @"%SystemRoot%\WPDeviceManager\WPDeviceManager.exe /InstallApp ""%1""", RegistryValueKind.ExpandString);
                 // ProgID keys are written first, then the extension is pointed at them. This
                 // overwrites any existing .xap association. With no value kind given, SetValue
                 // stores a string.
-                Registry.SetValue(@"HKEY_CLASSES_ROOT\.xap", null, "WPDeviceManager.XAP");
+                Registry.SetValue(@"HKEY_CLASSES_ROOT\.xap", string.Empty, "WPDeviceManager.XAP");
 
                 // SetCodeBase records the DLL path in the COM registration, so the shell can load
                 // the handler from the install folder. A false return means no types were
@@ -382,12 +382,12 @@ namespace WindowsPhoneDeviceSetup
         {
             try
             {
-                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.WPB", null, "Windows Phone Backup", RegistryValueKind.String);
+                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.WPB", string.Empty, "Windows Phone Backup", RegistryValueKind.String);
                 Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.WPB", "FriendlyTypeName", string.Format("@{0},-113", ApplicationResPath), RegistryValueKind.ExpandString);
-                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.WPB\DefaultIcon", null, @"%SystemRoot%\WPDeviceManager\WPDeviceManagerRes.dll,-6", RegistryValueKind.ExpandString);
-                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.WPB\Shell\Restore", null, string.Format("@{0},-114", ApplicationResPath), RegistryValueKind.ExpandString);
-                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.WPB\Shell\Restore\Command", null, @"%SystemRoot%\WPDeviceManager\WPDeviceManager.exe /Restore ""%1""", RegistryValueKind.ExpandString);
-                Registry.SetValue(@"HKEY_CLASSES_ROOT\.wpb", null, "WPDeviceManager.WPB");
+                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.WPB\DefaultIcon", string.Empty, @"%SystemRoot%\WPDeviceManager\WPDeviceManagerRes.dll,-6", RegistryValueKind.ExpandString);
+                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.WPB\Shell\Restore", string.Empty, string.Format("@{0},-114", ApplicationResPath), RegistryValueKind.ExpandString);
+                Registry.SetValue(@"HKEY_CLASSES_ROOT\WPDeviceManager.WPB\Shell\Restore\Command", string.Empty, @"%SystemRoot%\WPDeviceManager\WPDeviceManager.exe /Restore ""%1""", RegistryValueKind.ExpandString);
+                Registry.SetValue(@"HKEY_CLASSES_ROOT\.wpb", string.Empty, "WPDeviceManager.WPB");
 
                 Trace.TraceInformation(Properties.Resources.WPBAssociationEnabled);
 
