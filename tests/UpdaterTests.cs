@@ -76,6 +76,8 @@ namespace Tests
             Assert.Equal((int)ReturnCode.DeviceNotFound, Updater("/RebootMainOS", out output, Path.Combine(folder, "none.txt")));
             File.WriteAllText(phones, "");
             Assert.Equal((int)ReturnCode.DeviceNotFound, Updater("/ColdBoot", out output, phones));
+            // No starter created the start event, so the service never runs.
+            Assert.Equal((int)ReturnCode.OperationFailed, Updater("/StartService", out output, phones));
         }
 
         [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
@@ -128,7 +130,7 @@ namespace Tests
             using (var started = new EventWaitHandle(false, EventResetMode.AutoReset, "WPDeviceUpdaterStarted"))
             using (var host = new ServiceHost(typeof(WPDeviceUpdater.WPDeviceUpdater)))
             {
-                var service = new Thread(Program.StartService);
+                var service = new Thread(() => Program.StartService());
                 service.Start();
                 Assert.True(started.WaitOne(30000));
                 host.AddServiceEndpoint(typeof(IWPDeviceUpdater), new NetTcpBinding(), address);
@@ -146,8 +148,11 @@ namespace Tests
 
                 // A backup copies the phone's data to the path, then reboots the phone to the main OS.
                 string backup = Path.Combine(folder, "backup");
+                string notes = Path.Combine(Directory.CreateDirectory(backup).FullName, "notes.txt");
+                File.WriteAllText(notes, "kept");
                 Assert.True(client.BackupDevice(serial, backup), client.GetLastErrorMessage());
                 Assert.Equal(data, Backup(backup));
+                Assert.True(File.Exists(notes));
                 Assert.True(recorder.WaitFor("Progress Backup 100"));
                 Assert.True(recorder.WaitFor("Complete Copying backup files..."));
                 Assert.True(client.WaitForReboot(serial));
@@ -165,6 +170,9 @@ namespace Tests
                 Assert.Equal(data, File.ReadAllBytes(storage));
 
                 Assert.False(client.RestoreDeviceFromRestorePoint(serial, backup, "..\\x"));
+                Assert.True(Directory.Exists(Path.Combine(RestorePointFolder, point.UniqueID)));
+                // A path without the backup's Data folder leaves the restore point in place.
+                Assert.False(client.RestoreDeviceFromRestorePoint(serial, folder, point.UniqueID));
                 Assert.True(Directory.Exists(Path.Combine(RestorePointFolder, point.UniqueID)));
                 File.Delete(storage);
                 Assert.False(client.BackupDevice(serial, backup));
@@ -188,10 +196,18 @@ namespace Tests
                 var changes = new List<DeviceChangeType>();
                 manager.DeviceConnectionChanged += (sender, e) => changes.Add(e.DeviceChangeType);
                 Device device = manager.GetConnectedDevices().Single();
+                // At each step another operation on the busy phone is refused and leaves the update running.
+                var others = new Queue<Action>(new Action[] { () => device.Restore(), () => device.GetFirmwareRestorePoints(), () => device.Update(new[] { package }, UpdateType.IU, false) });
+                int refused = 0;
+                device.UpdateBegin += (sender, e) =>
+                {
+                    try { others.Dequeue()(); } catch (InvalidOperationException) { refused++; }
+                };
 
                 UpdateErrorInfo result = device.Update(new[] { package }, UpdateType.Backup, false);
 
                 Assert.Equal(0, result.ErrorCode);
+                Assert.Equal(3, refused);
                 Assert.Equal(data.Concat(File.ReadAllBytes(package)), File.ReadAllBytes(storage));
                 Assert.Equal(data, Backup(Directory.GetDirectories(RestorePointFolder).Single()));
                 Assert.Equal("DeviceRemoval DeviceArrival", string.Join(" ", changes));

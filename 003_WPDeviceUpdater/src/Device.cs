@@ -241,14 +241,17 @@ namespace WPDeviceUpdater
             }
             catch(Exception err)
             {
-                // Failures, including the timeout above, are only traced; the caller never sees
-                // them, and the busy flag is still cleared below.
+                // Failures, including the timeout above, are traced and passed on to the caller;
+                // the busy flag is still cleared below.
                 System.Diagnostics.Trace.WriteLine(err);
+                throw;
             }
-
-            lock (syncRoot)
+            finally
             {
-                isOperationInProgress = false;
+                lock (syncRoot)
+                {
+                    isOperationInProgress = false;
+                }
             }
         }
         public bool WaitForReboot()
@@ -276,17 +279,17 @@ namespace WPDeviceUpdater
             }
 
             List<FirmwareRestorePoint> items = new List<FirmwareRestorePoint>();
+            lock (syncRoot)
+            {
+                if (isOperationInProgress)
+                {
+                    throw new InvalidOperationException("Device is busy with other operation");
+                }
+                isOperationInProgress = true;
+
+            }
             try
             {
-                lock (syncRoot)
-                {
-                    if (isOperationInProgress)
-                    {
-                        throw new InvalidOperationException("Device is busy with other operation");
-                    }
-                    isOperationInProgress = true;
-
-                }
                 CreateUpdater();
 
                 // Initialized only so the restore point collection can be read; no update is
@@ -312,9 +315,10 @@ namespace WPDeviceUpdater
             }
             catch (Exception err)
             {
-                // Errors are only traced, so a failure returns whatever points were collected so
-                // far, possibly none.
+                // Errors are traced and passed on, so a failure is not mistaken for a device
+                // without restore points.
                 System.Diagnostics.Trace.WriteLine(err);
+                throw;
             }
             finally            
             {
@@ -348,24 +352,22 @@ namespace WPDeviceUpdater
             UpdateCollection fwComponentCollection = new UpdateCollection();
             bool backup = ((updateType & UpdateType.Backup) == UpdateType.Backup);
 
-            errorInfo = null;
-
             for (int i = 0; i < uris.Length; i++)
             {
                 fwComponentCollection.Add(new FirmwareMetadata(uris[i], FirmwareUpdateType.IU));
             }
 
+            lock (syncRoot)
+            {
+                if (isOperationInProgress)
+                {
+                    throw new InvalidOperationException("Device is busy with other operation");
+                }
+                isOperationInProgress = true;
+                errorInfo = null;
+            }
             try
             {
-                lock (syncRoot)
-                {
-                    if (isOperationInProgress)
-                    {
-                        throw new InvalidOperationException("Device is busy with other operation");
-                    }
-                    isOperationInProgress = true;
-                }
-
                 string restorePointDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Microsoft\Windows Phone Update", SerialNumber, "RestorePoint");
                 // This will avoid WMDU prompt restore point operation in case we have 
                 // restore history
@@ -540,16 +542,16 @@ namespace WPDeviceUpdater
             uint restorePointCount;
             IWmduUpdater updater;
             IFirmwareRestorer restorer;
+            lock (syncRoot)
+            {
+                if (isOperationInProgress)
+                {
+                    throw new InvalidOperationException("Device is busy with other operation");
+                }
+                isOperationInProgress = true;
+            }
             try
             {
-                lock (syncRoot)
-                {
-                    if (isOperationInProgress)
-                    {
-                        throw new InvalidOperationException("Device is busy with other operation");
-                    }
-                    isOperationInProgress = true;
-                }
                 CreateUpdater();
 
                 updater = firmwareUpdater as IWmduUpdater;

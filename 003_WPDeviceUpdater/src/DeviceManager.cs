@@ -67,22 +67,26 @@ namespace WPDeviceUpdater
 
             // Set up device arrival notification handling.
             deviceNotification = new DeviceNotification(this);
+            devices = new Dictionary<string, Device>();
             // Notifications are requested before enumeration so a phone plugged in meanwhile is
-            // not missed. If it is then seen twice, OnDeviceArrival updates the existing entry
-            // instead of adding it again.
+            // not missed. If it is then seen twice, whichever comes second keeps the existing
+            // entry instead of adding it again.
             this.deviceNotificationCookie = deviceManager.Advise((IWM7DeviceNotification)deviceNotification);
 
             // Enumerate already connected devices and add them to the devices dictionary
-            devices = new Dictionary<string, Device>();
-
             deviceManager.EnumerateDevices();
 
             IWM7Device tmpDevice = deviceManager.EnumerateNext();
             while (tmpDevice != null)
             {
-                // Devices are keyed by serial number. A duplicate serial here makes Add throw out
-                // of the constructor.
-                devices.Add(tmpDevice.SerialNumber, new Device(tmpDevice, deviceManager));
+                // Devices are keyed by serial number, under syncRoot like the arrival handler.
+                lock (syncRoot)
+                {
+                    if (!devices.ContainsKey(tmpDevice.SerialNumber))
+                    {
+                        devices.Add(tmpDevice.SerialNumber, new Device(tmpDevice, deviceManager));
+                    }
+                }
                 tmpDevice = deviceManager.EnumerateNext();
             }
         }

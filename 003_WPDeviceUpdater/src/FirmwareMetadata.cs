@@ -77,7 +77,7 @@ namespace WPDeviceUpdater
                 {
                     try
                     {
-                        FileSize = response.ContentLength;
+                        FileSize = Math.Max(response.ContentLength, 0);
                     }
                     finally
                     {

@@ -47,9 +47,8 @@ namespace WPDeviceUpdater
             {
                 case "/StartService":
                     // StartService blocks until StopService is called, so the NoError result is
-                    // returned only after the service has stopped.
-                    StartService();
-                    return (int)ReturnCode.NoError;
+                    // returned only after the service has stopped; OperationFailed if it never ran.
+                    return StartService() ? (int)ReturnCode.NoError : (int)ReturnCode.OperationFailed;
                 case "/RebootMainOS":
                     return Reboot(RebootType.MainOs);
                 case "/RebootSLDR":
@@ -61,12 +60,12 @@ namespace WPDeviceUpdater
             }
         }
 
-        public static void StartService()
+        public static bool StartService()
         {
             try
             {
                 // The "WPDeviceUpdaterStarted" event must already exist; OpenExisting throws
-                // otherwise, and the catch below only logs it, so the service never starts.
+                // otherwise, and the catch below logs it and reports that the service never ran.
                 eventServiceStarted = EventWaitHandle.OpenExisting("WPDeviceUpdaterStarted");
                 eventServiceStopped = new EventWaitHandle(false, EventResetMode.ManualReset);
                 using (ServiceHost wpDeviceUpdaterHost = new ServiceHost(typeof(WPDeviceUpdater)))
@@ -80,10 +79,12 @@ namespace WPDeviceUpdater
                     Trace.WriteLine("Service stopped");
                     wpDeviceUpdaterHost.Close();
                 }
+                return true;
             }
             catch (Exception err)
             {
                 Trace.WriteLine(err);
+                return false;
             }
         }
 

@@ -144,7 +144,7 @@ namespace WPDeviceUpdater
 
         public bool WaitForReboot(string deviceSerialNumber)
         {
-            Device device = deviceManager.GetDeviceFromSerialNumber(deviceSerialNumber);
+            Device device = deviceManager != null ? deviceManager.GetDeviceFromSerialNumber(deviceSerialNumber) : null;
             if (device == null)
             {
                 return false;
@@ -187,13 +187,13 @@ namespace WPDeviceUpdater
 
                                 try
                                 {
-                                    if (Directory.Exists(path))
-                                    {
-                                        Directory.Delete(path, true);
-                                    }
-
                                     string source = Path.Combine(subfolders[0], "Data");
                                     string dest = Path.Combine(path, "Data");
+                                    if (Directory.Exists(dest))
+                                    {
+                                        Directory.Delete(dest, true);
+                                    }
+
                                     string[] files = Directory.GetFiles(source);
                                     Directory.CreateDirectory(dest);
 
@@ -205,7 +205,7 @@ namespace WPDeviceUpdater
                                     for (int i = 0; i < files.Length; i++)
                                     {
                                         File.Copy(files[i], Path.Combine(dest, Path.GetFileName(files[i])));
-                                        updateInfo.Progress = i * 100 / files.Length;
+                                        updateInfo.Progress = (i + 1) * 100 / files.Length;
                                         callback.OnUpdateProgress(updateInfo);
                                     }
                                     callback.OnUpdateComplete(updateInfo);
@@ -231,6 +231,7 @@ namespace WPDeviceUpdater
             catch (Exception ex)
             {
                 Trace.WriteLine(ex);
+                errorMessage = ex.Message;
             }
 
             return false;
@@ -267,6 +268,7 @@ namespace WPDeviceUpdater
             catch (Exception ex)
             {
                 Trace.WriteLine(ex);
+                errorMessage = ex.Message;
             }
 
             return false;
@@ -291,6 +293,8 @@ namespace WPDeviceUpdater
                                 {
                                     return false;
                                 }
+                                string source = Path.Combine(path, "Data");
+                                string[] files = Directory.GetFiles(source);
 
                                 if (Directory.Exists(windowsPhoneUpdateFolder))
                                 {
@@ -302,9 +306,7 @@ namespace WPDeviceUpdater
                                 }
 
                                 //copy over the backup files to the folder Phone Updater would expect when restoring
-                                string source = Path.Combine(path, "Data");
                                 string dest = Path.Combine(windowsPhoneUpdateFolder, uniqueID, "Data");
-                                string[] files = Directory.GetFiles(source);
                                 Directory.CreateDirectory(dest);
 
                                 UpdateProgressInfo updateInfo = new UpdateProgressInfo();
@@ -315,7 +317,7 @@ namespace WPDeviceUpdater
                                 for (int i = 0; i < files.Length; i++)
                                 {
                                     File.Copy(files[i], Path.Combine(dest, Path.GetFileName(files[i])));
-                                    updateInfo.Progress = i * 100 / files.Length;
+                                    updateInfo.Progress = (i + 1) * 100 / files.Length;
                                     callback.OnUpdateProgress(updateInfo);
                                 }
                                 callback.OnUpdateComplete(updateInfo);
@@ -349,6 +351,7 @@ namespace WPDeviceUpdater
             catch (Exception ex)
             {
                 Trace.WriteLine(ex);
+                errorMessage = ex.Message;
             }
 
             return false;
