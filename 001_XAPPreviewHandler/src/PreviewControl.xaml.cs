@@ -58,6 +58,7 @@ namespace XAPPreviewHandler {
         public static MemoryStream GetImageStream(System.Drawing.Image image) {
             var memoryStream = new MemoryStream();
             image.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Png);
+            memoryStream.Position = 0;
             return memoryStream;
         }
 
