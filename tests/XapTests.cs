@@ -98,6 +98,13 @@ namespace Tests
                 AssertImage(app.Icon, 62, XapBuilder.IconColor);
                 AssertImage(app.Tile, 173, XapBuilder.TileColor);
             }
+
+            // Description is optional and falls back to empty.
+            File.WriteAllBytes(xap, XapBuilder.Zip(XapBuilder.Entries(XapBuilder.Manifest(productId).Replace(" Description=\"Test description\"", ""))));
+            foreach (var app in new[] { new WPApplication(xap), new WPApplication(new MemoryStream(File.ReadAllBytes(xap))) })
+            {
+                Assert.Equal(string.Empty, app.Description);
+            }
         }
 
         [Fact]

@@ -58,13 +58,13 @@ namespace XAPPreviewHandler
                 {
                     var element = XElement.Load(stream).Element("App");
                     ProductID = new Guid(element.Attribute("ProductID").Value);
-                    Title = WPApplication.LoadResourceString(xapPackage, element.Attribute("Title").Value ?? string.Empty);
-                    Publisher = WPApplication.LoadResourceString(xapPackage, element.Attribute("Publisher").Value ?? string.Empty);
-                    Version = element.Attribute("Version").Value ?? string.Empty;
-                    Description = WPApplication.LoadResourceString(xapPackage, element.Attribute("Description").Value ?? string.Empty);
-                    Author = WPApplication.LoadResourceString(xapPackage, element.Attribute("Author").Value ?? string.Empty);
-                    Genre = element.Attribute("Genre").Value ?? string.Empty;
-                    RuntimeType = element.Attribute("RuntimeType").Value ?? string.Empty;
+                    Title = WPApplication.LoadResourceString(xapPackage, (string)element.Attribute("Title") ?? string.Empty);
+                    Publisher = WPApplication.LoadResourceString(xapPackage, (string)element.Attribute("Publisher") ?? string.Empty);
+                    Version = (string)element.Attribute("Version") ?? string.Empty;
+                    Description = WPApplication.LoadResourceString(xapPackage, (string)element.Attribute("Description") ?? string.Empty);
+                    Author = WPApplication.LoadResourceString(xapPackage, (string)element.Attribute("Author") ?? string.Empty);
+                    Genre = (string)element.Attribute("Genre") ?? string.Empty;
+                    RuntimeType = (string)element.Attribute("RuntimeType") ?? string.Empty;
                     Capabilities = ApplicationCapabilities.None;
                     Size = xapPackage.GetUncompressedSize();
                     DataSize = 0;
@@ -145,8 +145,9 @@ namespace XAPPreviewHandler
                         try
                         {
                             using (var icon = xapPackage.GetFileStream(iconPath))
+                            using (var image = Image.FromStream(icon))
                             {
-                                this.Icon = Image.FromStream(icon);
+                                this.Icon = new Bitmap(image);
                             }
                         }
                         catch (Exception)
@@ -160,8 +161,9 @@ namespace XAPPreviewHandler
                         try
                         {
                             using (var tile = xapPackage.GetFileStream(tilePath))
+                            using (var image = Image.FromStream(tile))
                             {
-                                this.Tile = Image.FromStream(tile);
+                                this.Tile = new Bitmap(image);
                             }
                         }
                         catch (Exception)
@@ -180,13 +182,13 @@ namespace XAPPreviewHandler
                 {
                     var element = XElement.Load(stream).Element("App");
                     ProductID = new Guid(element.Attribute("ProductID").Value);
-                    Title = WPApplication.LoadResourceString(xapPackage, element.Attribute("Title").Value ?? string.Empty);
-                    Publisher = WPApplication.LoadResourceString(xapPackage, element.Attribute("Publisher").Value ?? string.Empty);
-                    Version = element.Attribute("Version").Value ?? string.Empty;
-                    Description = WPApplication.LoadResourceString(xapPackage, element.Attribute("Description").Value ?? string.Empty);
-                    Author = WPApplication.LoadResourceString(xapPackage, element.Attribute("Author").Value ?? string.Empty);
-                    Genre = element.Attribute("Genre").Value ?? string.Empty;
-                    RuntimeType = element.Attribute("RuntimeType").Value ?? string.Empty;
+                    Title = WPApplication.LoadResourceString(xapPackage, (string)element.Attribute("Title") ?? string.Empty);
+                    Publisher = WPApplication.LoadResourceString(xapPackage, (string)element.Attribute("Publisher") ?? string.Empty);
+                    Version = (string)element.Attribute("Version") ?? string.Empty;
+                    Description = WPApplication.LoadResourceString(xapPackage, (string)element.Attribute("Description") ?? string.Empty);
+                    Author = WPApplication.LoadResourceString(xapPackage, (string)element.Attribute("Author") ?? string.Empty);
+                    Genre = (string)element.Attribute("Genre") ?? string.Empty;
+                    RuntimeType = (string)element.Attribute("RuntimeType") ?? string.Empty;
                     Capabilities = ApplicationCapabilities.None;
                     Size = xapPackage.GetUncompressedSize();
                     DataSize = 0;
@@ -267,8 +269,9 @@ namespace XAPPreviewHandler
                         try
                         {
                             using (var iconStream = xapPackage.GetFileStream(iconPath))
+                            using (var image = Image.FromStream(iconStream))
                             {
-                                icon = Image.FromStream(iconStream);
+                                icon = new Bitmap(image);
                             }
                         }
                         catch (Exception)
@@ -282,8 +285,9 @@ namespace XAPPreviewHandler
                         try
                         {
                             using (var tileStream = xapPackage.GetFileStream(tilePath))
+                            using (var image = Image.FromStream(tileStream))
                             {
-                                tile = Image.FromStream(tileStream);
+                                tile = new Bitmap(image);
                             }
                         }
                         catch (Exception)
@@ -400,8 +404,9 @@ namespace XAPPreviewHandler
                 if (icon == null && !string.IsNullOrEmpty(IconPath) && File.Exists(IconPath))
                 {
                     using (var stream = new FileStream(IconPath, FileMode.Open, FileAccess.Read))
+                    using (var image = Image.FromStream(stream))
                     {
-                        icon = Image.FromStream(stream);
+                        icon = new Bitmap(image);
                     }
                 }
                 return icon ?? Properties.Resources.ApplicationIcon;
@@ -427,8 +432,9 @@ namespace XAPPreviewHandler
                 if (tile == null && !string.IsNullOrEmpty(TilePath) && File.Exists(TilePath))
                 {
                     using (var stream = new FileStream(TilePath, FileMode.Open, FileAccess.Read))
+                    using (var image = Image.FromStream(stream))
                     {
-                        tile = Image.FromStream(stream);
+                        tile = new Bitmap(image);
                     }
                 }
                 return tile ?? Properties.Resources.ApplicationTile;

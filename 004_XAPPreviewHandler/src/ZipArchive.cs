@@ -26,21 +26,30 @@ namespace XAPPreviewHandler
 		{
             this.stream = stream;
             BinaryReader br = new BinaryReader(stream);
-            while (br.ReadUInt32() == 0x04034B50)
+            try
             {
-                var zfi = new ZipFileInfo();
-                stream.Seek(4, SeekOrigin.Current);
-                zfi.CompressionMethod = br.ReadUInt16();
-                stream.Seek(8, SeekOrigin.Current);
-                zfi.CompressedSize = br.ReadUInt32();
-                zfi.UncompressedSize = br.ReadUInt32();
-                ushort nameLength = br.ReadUInt16();
-                ushort extraLength = br.ReadUInt16();
-                zfi.Name = new string(br.ReadChars(nameLength));
-                stream.Seek(extraLength, SeekOrigin.Current);
-                zfi.DataPosition = br.BaseStream.Position;
-                stream.Seek(zfi.CompressedSize, SeekOrigin.Current);
-                files.Add(zfi);
+                while (br.ReadUInt32() == 0x04034B50)
+                {
+                    var zfi = new ZipFileInfo();
+                    stream.Seek(4, SeekOrigin.Current);
+                    zfi.CompressionMethod = br.ReadUInt16();
+                    stream.Seek(8, SeekOrigin.Current);
+                    zfi.CompressedSize = br.ReadUInt32();
+                    zfi.UncompressedSize = br.ReadUInt32();
+                    ushort nameLength = br.ReadUInt16();
+                    ushort extraLength = br.ReadUInt16();
+                    zfi.Name = System.Text.Encoding.UTF8.GetString(br.ReadBytes(nameLength));
+                    stream.Seek(extraLength, SeekOrigin.Current);
+                    zfi.DataPosition = br.BaseStream.Position;
+                    stream.Seek(zfi.CompressedSize, SeekOrigin.Current);
+                    files.Add(zfi);
+                }
+            }
+            catch (Exception)
+            {
+                // The archive owns its stream, so one that cannot be read is closed here.
+                stream.Dispose();
+                throw;
             }
         }
 
@@ -76,8 +85,7 @@ namespace XAPPreviewHandler
                             {
                                 throw new InvalidDataException("The stored entry size exceeds the archive data.");
                             }
-                            byte[] data = new byte[zfi.UncompressedSize];
-                            stream.Read(data, 0, data.Length);
+                            byte[] data = new BinaryReader(stream).ReadBytes((int)zfi.UncompressedSize);
                             return new MemoryStream(data);
                         case 8:
                             return new DeflateStream(stream, CompressionMode.Decompress, true);
