@@ -289,19 +289,21 @@ namespace WindowsPhoneDeviceSetup
         {
             try
             {
-                RegistryKey rootkey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run",true);
-                if (rootkey != null)
+                using (RegistryKey rootkey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run",true))
                 {
-                    // Passing true makes a missing value throw, so disabling an entry that was
-                    // never written is logged as a failure.
-                    rootkey.DeleteValue("Windows Phone Device Manager", true);
-                    rootkey.Close();
+                    if (rootkey != null)
+                    {
+                        // Passing true makes a missing value throw, so disabling an entry that was
+                        // never written is logged as a failure.
+                        rootkey.DeleteValue("Windows Phone Device Manager", true);
+                        rootkey.Close();
 
-                    Trace.TraceInformation(Properties.Resources.LaunchAtWindowsStartupDisabled);
-                }
-                else
-                {
-                    Trace.TraceError(Properties.Resources.LaunchAtWindowsStartupFailed);
+                        Trace.TraceInformation(Properties.Resources.LaunchAtWindowsStartupDisabled);
+                    }
+                    else
+                    {
+                        Trace.TraceError(Properties.Resources.LaunchAtWindowsStartupFailed);
+                    }
                 }
             }
             catch (Exception)
