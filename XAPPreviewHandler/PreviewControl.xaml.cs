@@ -117,54 +117,54 @@ namespace XAPPreviewHandler {
             }
             // Bullets follow a fixed display order, not the bit order of ApplicationCapabilities.
             // Flags without a branch below, such as FileViewer, are never listed.
-            var ouput = new StringBuilder();
-            ouput.AppendLine(Properties.Resources.ThisAppMakesUseOfYourPhone);
+            var output = new StringBuilder();
+            output.AppendLine(Properties.Resources.ThisAppMakesUseOfYourPhone);
             if ((application.Capabilities & ApplicationCapabilities.Location) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.LocationServices);
+                output.AppendLine("• " + Properties.Resources.LocationServices);
             }
             if ((application.Capabilities & ApplicationCapabilities.Networking) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.DataConnection);
+                output.AppendLine("• " + Properties.Resources.DataConnection);
             }
             if ((application.Capabilities & ApplicationCapabilities.PhoneDialer) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.PhoneCalls);
+                output.AppendLine("• " + Properties.Resources.PhoneCalls);
             }
             if ((application.Capabilities & ApplicationCapabilities.Sensors) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.Sensors);
+                output.AppendLine("• " + Properties.Resources.Sensors);
             }
             if ((application.Capabilities & ApplicationCapabilities.Camera) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.Camera);
+                output.AppendLine("• " + Properties.Resources.Camera);
             }
             if ((application.Capabilities & ApplicationCapabilities.Microphone) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.Microphone);
+                output.AppendLine("• " + Properties.Resources.Microphone);
             }
             if ((application.Capabilities & ApplicationCapabilities.MediaLibrary) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.MediaLibrary);
+                output.AppendLine("• " + Properties.Resources.MediaLibrary);
             }
             if ((application.Capabilities & ApplicationCapabilities.PushNotification) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.PushNotifications);
+                output.AppendLine("• " + Properties.Resources.PushNotifications);
             }
             if ((application.Capabilities & ApplicationCapabilities.WebBrowserComponent) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.WebBrowser);
+                output.AppendLine("• " + Properties.Resources.WebBrowser);
             }
             if ((application.Capabilities & ApplicationCapabilities.GamerServices) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.XboxLive);
+                output.AppendLine("• " + Properties.Resources.XboxLive);
             }
             if ((application.Capabilities & ApplicationCapabilities.IdentityUser) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.OwnerIdentity);
+                output.AppendLine("• " + Properties.Resources.OwnerIdentity);
             }
             if ((application.Capabilities & ApplicationCapabilities.IdentityDevice) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.PhoneIdentity);
+                output.AppendLine("• " + Properties.Resources.PhoneIdentity);
             }
             if ((application.Capabilities & ApplicationCapabilities.RingtoneAdd) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.RingtoneAdd);
+                output.AppendLine("• " + Properties.Resources.RingtoneAdd);
             }
             if ((application.Capabilities & ApplicationCapabilities.InteropServices) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.InteropServices);
+                output.AppendLine("• " + Properties.Resources.InteropServices);
             }
             if ((application.Capabilities & ApplicationCapabilities.NetworkingAdmin) != ApplicationCapabilities.None) {
-                ouput.AppendLine("• " + Properties.Resources.NetworkingAdmin);
+                output.AppendLine("• " + Properties.Resources.NetworkingAdmin);
             }
-            return ouput.ToString();
+            return output.ToString();
         }
 
         #endregion
