@@ -388,7 +388,7 @@ namespace WPDeviceUpdater
 
                 IWmduUpdater updater = firmwareUpdater as IWmduUpdater;
                 updater.Initialize(FirmwareDevice, EndpointID, backup ? 1 : 0,
-                    (backup ? (uint)0 : SKIP_BACKUP) | STOP_BEFORE_GO | NEW_SESSION | SKIP_DEVICE_BATTERY_CHECK | VERBOSE_ERROR_MESSAGES | NOT_DORADO_CLIENT | SQM_DISABLED);
+                    (backup ? 0 : SKIP_BACKUP) | STOP_BEFORE_GO | NEW_SESSION | SKIP_DEVICE_BATTERY_CHECK | VERBOSE_ERROR_MESSAGES | NOT_DORADO_CLIENT | SQM_DISABLED);
 
                 // The event is reset before each start or continue; OnComplete sets it from the
                 // updater callback at the end of each step.
@@ -433,7 +433,7 @@ namespace WPDeviceUpdater
                             updater = firmwareUpdater as IWmduUpdater;
                             updater.Initialize(FirmwareDevice, EndpointID, (backup ? 1 : 0), 
 
-                                (backup ? (uint)0 : SKIP_BACKUP) | VERBOSE_ERROR_MESSAGES | NOT_DORADO_CLIENT | SQM_DISABLED);
+                                (backup ? 0 : SKIP_BACKUP) | VERBOSE_ERROR_MESSAGES | NOT_DORADO_CLIENT | SQM_DISABLED);
                             updater = null;
 
                             EUpdateAction action = EUpdateAction.eNoAction;
@@ -701,7 +701,7 @@ namespace WPDeviceUpdater
             }
         }
 
-        public void OnComplete(object pCallbackData, IFirmwareUpdateErrorInfo pErrorInfo, ECompletionAction ECompletionAction)
+        public void OnComplete(object pCallbackData, IFirmwareUpdateErrorInfo pErrorInfo, ECompletionAction completionAction)
         {
             if (UpdateComplete != null)
             {
@@ -721,7 +721,7 @@ namespace WPDeviceUpdater
 
             // The action must be stored before the event is set, because the waiting loop reads it
             // as soon as it wakes.
-            stepCompletionAction = ECompletionAction;
+            stepCompletionAction = completionAction;
             stepCompleteEvent.Set();
         }
 

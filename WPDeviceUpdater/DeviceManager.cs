@@ -71,7 +71,7 @@ namespace WPDeviceUpdater
             // Notifications are requested before enumeration so a phone plugged in meanwhile is
             // not missed. If it is then seen twice, whichever comes second keeps the existing
             // entry instead of adding it again.
-            this.deviceNotificationCookie = deviceManager.Advise((IWM7DeviceNotification)deviceNotification);
+            this.deviceNotificationCookie = deviceManager.Advise(deviceNotification);
 
             // Enumerate already connected devices and add them to the devices dictionary
             deviceManager.EnumerateDevices();

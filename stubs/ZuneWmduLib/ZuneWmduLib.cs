@@ -65,7 +65,7 @@ namespace ZuneWmduLib
     {
         void OnBegin(IFirmwareUpdateCallbackData pCallbackData);
         void OnProgress(IFirmwareUpdateCallbackData pCallbackData);
-        void OnComplete(object pCallbackData, IFirmwareUpdateErrorInfo pErrorInfo, ECompletionAction ECompletionAction);
+        void OnComplete(object pCallbackData, IFirmwareUpdateErrorInfo pErrorInfo, ECompletionAction completionAction);
     }
 
     public interface IFirmwareMetadata
